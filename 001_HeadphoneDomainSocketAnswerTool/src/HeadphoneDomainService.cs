@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using Headphone.Infrastructure.SocketAnswerTool;
 using Matrix.Data;
-using Matrix.Data.Expressions;
 using Microsoft.Extensions.DependencyInjection;
 using NAudio.CoreAudioApi;
 using Serilog;
@@ -212,7 +211,8 @@ namespace Headphone.Domain.SocketAnswerTool
                 return false;
             }
 
-            throw new NotImplementedException();
+            // 随堂测试、录音、发送音频或电脑声音推流进行中
+            return m_ChoiceOpened || m_TrueOrFalseOpened || m_RecordingLock || m_SendPcmDataLock || IsStreamAudio;
         }
 
         public IEnumerable<Device> ConnectedDevices

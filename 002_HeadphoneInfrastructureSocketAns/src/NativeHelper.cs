@@ -10,7 +10,7 @@ public static class NativeHelper
 {
     // 将指向 GBK 编码的内存指针转换为 .NET 默认编码的 string
     // 假设需要知道字符串的最大长度，若无法确定长度，可以采用以 '\0' 结尾的方式读取
-    public static string GBKMemoryStringToDefaultString(IntPtr ptr, int maxLength = 4096)
+    public static string GBKMemoryStringToDefaultString(this IntPtr ptr, int maxLength = 4096)
     {
         // A null pointer reads as empty rather than throwing.
         if (ptr == IntPtr.Zero)

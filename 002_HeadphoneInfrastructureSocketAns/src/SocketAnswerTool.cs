@@ -88,8 +88,10 @@ public static class SocketAnswerTool
     /// </summary>
     public static void Create()
     {
-        // Packed big-endian IPv4 value, the same form that GetHostIpv4Addresses produces.
-        uint nHostIP = 3232295434;
+        // Packed big-endian IPv4 value, the same form that GetHostIpv4Addresses produces. The
+        // environment variable HEADPHONE_HOST_IP (dotted) overrides the fixed address.
+        var hostIp = Environment.GetEnvironmentVariable("HEADPHONE_HOST_IP");
+        uint nHostIP = string.IsNullOrEmpty(hostIp) ? 3232295434 : ParseIpUnsignedShort(hostIp);
         ushort tUDPPort = 4567;
         ushort tBroadcastPort = 10000;
         NativeMethods.CreateAnswerToolObj();
