@@ -40,7 +40,7 @@ namespace Headphone.Domain.SocketAnswerTool
             {
                 // Head equals tail both when empty and when exactly full, so Length is the
                 // reliable count.
-                return this.m_Head == this.m_Tail;
+                return this.m_Length == 0;
             }
         }
 
@@ -48,7 +48,7 @@ namespace Headphone.Domain.SocketAnswerTool
         {
             get
             {
-                return (this.m_Tail + 1) % this.r_Buffer.Length == this.m_Head;
+                return this.m_Length == this.r_Buffer.Length;
             }
         }
 
@@ -109,8 +109,8 @@ namespace Headphone.Domain.SocketAnswerTool
 
             // Reads at most the stored byte count, so fewer than count may come back.
             int availCount = Length > count ? count : Length;
-            // With head at or past tail the data is contiguous from tail.
-            if (m_Head >= m_Tail)
+            // With head past tail the data is contiguous from tail; at tail the buffer is full.
+            if (m_Head > m_Tail)
             {
                 System.Buffer.BlockCopy(r_Buffer, m_Tail, outputBuffer, offset, availCount);
                 m_Tail += availCount;

@@ -18,4 +18,10 @@ public class HeadphoneSqliteDbContext : DbContextBase
     /// </summary>
     public DbSet<Device> Devices { get; set; } = null!;
 
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        // AudioCache is in the model for AudioCacheRepository, without a set of its own.
+        modelBuilder.Entity<AudioCache>();
+    }
+
 }

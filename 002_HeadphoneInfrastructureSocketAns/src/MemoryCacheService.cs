@@ -4,7 +4,7 @@ using Microsoft.Extensions.Caching.Memory;
 namespace Headphone.Infrastructure.SocketAnswerTool;
 
 /// <summary>
-/// Wraps IMemoryCache; entries never expire on their own and live until removed or compacted.
+/// Wraps IMemoryCache; entries never expire on their own and live until removed or cleared.
 /// </summary>
 public class MemoryCacheService : IMemoryCacheService
 {
@@ -60,12 +60,12 @@ public class MemoryCacheService : IMemoryCacheService
 
     public void ClearAll()
     {
-        // Compaction is only available on the concrete MemoryCache; any other IMemoryCache makes
-        // this a no-op.
+        // Clear is only available on the concrete MemoryCache; any other IMemoryCache makes this a
+        // no-op. Compaction would keep the NeverRemove entries.
         if (_cache is MemoryCache memoryCache)
         {
-            // 设置压缩百分比为 100%（清空所有条目）
-            memoryCache.Compact(1.0);
+            // 清空所有条目
+            memoryCache.Clear();
         }
     }
 }
