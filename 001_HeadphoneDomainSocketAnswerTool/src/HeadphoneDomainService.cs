@@ -1278,7 +1278,9 @@ namespace Headphone.Domain.SocketAnswerTool
                             writer.Write(bDataChunkSize);
 
                             // IsDone is read from other threads by HasAllRecordingTaskDone and
-                            // BuildTasks. Once it is set, the job is no longer scheduled.
+                            // BuildTasks. Once it is set, the job is no longer scheduled, so the
+                            // header is flushed first and the file is whole when the lock opens.
+                            await fs.FlushAsync();
                             lock (job)
                             {
                                 job.IsDone = true;

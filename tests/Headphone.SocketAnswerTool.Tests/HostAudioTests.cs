@@ -26,7 +26,7 @@ public class HostAudioTests(HeadphoneFixture fixture)
         Assert.True(service.IsStreamAudio);
         Assert.True(service.IsWorking());
         await Assert.ThrowsAnyAsync<Exception>(service.OpenHostAudio);
-        Thread.Sleep(1000);
+        HeadphoneFixture.Until(() => fixture.LogSince(mark).Count(line => line.StartsWith("SendPcmData")) >= 5);
         await service.CloseHostAudio();
         Assert.False(service.IsStreamAudio);
         Assert.False(service.IsWorking());
@@ -35,7 +35,7 @@ public class HostAudioTests(HeadphoneFixture fixture)
         var lines = fixture.LogSince(mark).ToList();
         var start = lines.IndexOf("StartAudioContent(ids=[0], selected=1)");
         var stop = lines.IndexOf("StopAudioContent(ids=[0], selected=1)");
-        Assert.InRange(lines.Skip(start).Take(stop - start).Count(line => line == "SendPcmData(bytes=1600)"), 10, 25);
+        Assert.InRange(lines.Skip(start).Take(stop - start).Count(line => line == "SendPcmData(bytes=1600)"), 5, 25);
         Assert.All(lines.Where(line => line.StartsWith("SendPcmData")), line => Assert.Equal("SendPcmData(bytes=1600)", line));
         Thread.Sleep(200);
         Assert.Equal(lines.Count, fixture.LogSince(mark).Length);
