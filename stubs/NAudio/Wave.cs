@@ -8,7 +8,6 @@ namespace NAudio.Wave;
 
 public class WasapiLoopbackCapture
 {
-    Thread? m_Thread;
     volatile bool m_Recording;
 
     public WasapiLoopbackCapture(MMDevice captureDevice) { }
@@ -24,7 +23,7 @@ public class WasapiLoopbackCapture
     public void StartRecording()
     {
         m_Recording = true;
-        m_Thread = new Thread(() =>
+        var thread = new Thread(() =>
         {
             while (m_Recording)
             {
@@ -34,7 +33,7 @@ public class WasapiLoopbackCapture
             }
             RecordingStopped?.Invoke(this, new StoppedEventArgs());
         }) { IsBackground = true };
-        m_Thread.Start();
+        thread.Start();
     }
 
     public void StopRecording()
