@@ -45,7 +45,7 @@ namespace Headphone.Domain.SocketAnswerTool
         readonly int r_SendBufferMS = 50;
         private static readonly ArrayPool<byte> s_BufferPool = ArrayPool<byte>.Shared;
         static object r_CircularBufferRWLock = new object();
-        private readonly CancellationTokenSource r_CancellationTokenSource;
+        private CancellationTokenSource m_CancellationTokenSource;
         /// <summary>
         /// Bytes captured before the start delay is reached; set to -1 once sending has been
         /// signalled.
@@ -87,9 +87,8 @@ namespace Headphone.Domain.SocketAnswerTool
                 if (cableIndex == -1)
                 {
                     Log.Information("❌ 未找到 CABLE Output 设备，请确认已安装 VB-Audio Virtual Cable 并启用录音设备！");
-                    // Returning here leaves r_WaveInEvent and the cancellation source null, so
-                    // Open and Close throw on this instance.
-                    return;
+                    // Without the device there is nothing to capture, so no player is made.
+                    throw new InvalidOperationException("未找到 CABLE Output 设备");
                 }
                 else
                 {
@@ -111,7 +110,7 @@ namespace Headphone.Domain.SocketAnswerTool
                 r_CaptureDevice.WaveFormat = r_TargetFormat;
                 r_CaptureDevice.ShareMode = AudioClientShareMode.Shared;
             }
-            r_CancellationTokenSource = new CancellationTokenSource();
+            m_CancellationTokenSource = new CancellationTokenSource();
         }
 
         private bool IsWindows7
@@ -146,10 +145,14 @@ namespace Headphone.Domain.SocketAnswerTool
                 return;
             }
             m_Playing = true;
+            // Each Open captures its start delay again under a token of its own.
+            m_CancellationTokenSource = new CancellationTokenSource();
+            m_CaptureLength = 0;
+            var token = m_CancellationTokenSource.Token;
 
             // The consumer starts first and blocks on the ready event until the start delay has
             // been captured.
-            Task.Run(ConsumePCMDataAsync, r_CancellationTokenSource.Token);
+            Task.Run(() => ConsumePCMDataAsync(token), token);
 
             Headphone.Infrastructure.SocketAnswerTool.SocketAnswerTool.StartAllDevicesAudioContent();
 
@@ -200,20 +203,16 @@ namespace Headphone.Domain.SocketAnswerTool
                 }
             }
 
-            // The token source is never reset, so after Close the consumer loop cannot run again
-            // on this instance.
-            r_CancellationTokenSource.Cancel();
+            // Open makes a new token source, so the player can be opened again.
+            m_CancellationTokenSource.Cancel();
         }
 
         ///客户端采集的音频数据(变长数据),缓存到数据缓冲区，积累到足够的延时数据后使用事件变量通知发送数据
         private void CaptureDevice_DataAvailable(object sender, WaveInEventArgs e)
         {
-            // Each chunk is handled on a pool task, so chunk order and concurrent writes to the
-            // circular buffer are not guaranteed.
-            Task.Run(async () =>
-            {
-                await CaptureRawAudioData(e.Buffer, e.BytesRecorded);//缓存数据到发送队列
-            });
+            // Each chunk is buffered before the handler returns, in capture order and before the
+            // device reuses e.Buffer.
+            CaptureRawAudioData(e.Buffer, e.BytesRecorded).Wait();//缓存数据到发送队列
         }
 
         /// <summary>
@@ -256,16 +255,16 @@ namespace Headphone.Domain.SocketAnswerTool
         /// 消费并发送数据
         /// 以数据流的方式不断发送数据
         /// </summary>
-        private async Task ConsumePCMDataAsync()
+        private async Task ConsumePCMDataAsync(CancellationToken token)
         {
-            // 阻塞到缓冲区收到了足够的延时数据
-            r_ReadyToSendEvent.WaitOne();
+            // 阻塞到缓冲区收到了足够的延时数据; a Close before that ends the wait too.
+            WaitHandle.WaitAny([r_ReadyToSendEvent, token.WaitHandle]);
             Log.Information("--------------------- r_CircularBuffer.Count -> {l}", r_CircularBuffer.Count);
 
             // Sends 50 ms chunks, 1600 bytes, only when a full chunk is buffered.
             int bufferSizeBM = r_SendBufferMS * 32;
             byte[] buffer = new byte[bufferSizeBM];
-            while (!r_CancellationTokenSource.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 var ms = (DateTime.Now - m_WatchDT2).TotalMilliseconds;
                 m_WatchDT2 = DateTime.Now;
@@ -294,6 +293,7 @@ namespace Headphone.Domain.SocketAnswerTool
             if (e.Exception != null)
             {
                 Console.WriteLine("Recording stopped with error: " + e.Exception.Message);
+                Close();
             }
         }
 

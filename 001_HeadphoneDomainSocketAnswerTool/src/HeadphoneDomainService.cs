@@ -63,9 +63,12 @@ namespace Headphone.Domain.SocketAnswerTool
             Log.Information("设备({a}) 发起了AI请求!", ushDeviceId);
 
             // Duplicate requests from the same device are kept once.
-            if (!r_AIRequestDevices.Contains(ushDeviceId))
+            lock (r_AIRequestDevices)
             {
-                r_AIRequestDevices.Add(ushDeviceId);
+                if (!r_AIRequestDevices.Contains(ushDeviceId))
+                {
+                    r_AIRequestDevices.Add(ushDeviceId);
+                }
             }
 
         }
@@ -78,7 +81,8 @@ namespace Headphone.Domain.SocketAnswerTool
             // to act before the next command.
             if (r_AIRequestDevices.Count > 0)
             { 
-                var data = r_AIRequestDevices.ToArray();
+                ushort[] data;
+                lock (r_AIRequestDevices) data = r_AIRequestDevices.ToArray();
                 var   (deviceIds,selected) = GetEffectiveDevices(data);
 
                 Log.Information("SDK调用: StopRecording 用于终止AI业务");
@@ -86,9 +90,9 @@ namespace Headphone.Domain.SocketAnswerTool
 
                 Thread.Sleep(500);
               
-                // The list is cleared only after the stop call, so requests that arrive during the
-                // sleep are dropped too.
-                r_AIRequestDevices.Clear();
+                // Only the stopped devices are removed, so requests that arrive during the sleep
+                // are stopped by the next call.
+                lock (r_AIRequestDevices) r_AIRequestDevices.RemoveAll(data.Contains);
             }
         }
 
@@ -98,12 +102,12 @@ namespace Headphone.Domain.SocketAnswerTool
 
 
         /// <summary>
-        /// The running flag is set only inside Job, so a second Start before Job runs passes this
-        /// check again.
+        /// The running flag is set only inside Job, so a Start is also refused while the job thread
+        /// of an earlier Start is still alive.
         /// </summary>
         public void Start()
         {
-            if (IsRunning)
+            if (IsRunning || m_Thread?.IsAlive == true)
             {
                 return;
             }
@@ -137,9 +141,9 @@ namespace Headphone.Domain.SocketAnswerTool
 
 
         /// <summary>
-        /// Owns the SDK lifetime. Create and Destroy run on this thread. Stop only clears the flag,
-        /// and this loop notices it within about 17 ms and then shuts down the recorder thread
-        /// before Destroy.
+        /// Owns the SDK lifetime. Create and Destroy run on this thread. Stop clears the flag and
+        /// waits for this thread, which notices it within about 17 ms and then shuts down the
+        /// recorder thread before Destroy.
         /// </summary>
         private void Job()
         {
@@ -161,9 +165,6 @@ namespace Headphone.Domain.SocketAnswerTool
             // The recorder thread is stopped first, so its final drain finishes before the SDK is
             // torn down.
             SocketAnswerTool.Destroy();
-
-
-            m_Thread.Join(TimeSpan.FromSeconds(3));
         }
 
 
@@ -198,6 +199,7 @@ namespace Headphone.Domain.SocketAnswerTool
 
             m_IsRunning = false;
 
+            m_Thread.Join(TimeSpan.FromSeconds(3));
         }
 
 
@@ -217,7 +219,7 @@ namespace Headphone.Domain.SocketAnswerTool
 
         public IEnumerable<Device> ConnectedDevices
         {
-            get { return m_ConnectedDevices; }
+            get { lock (m_ConnectedDevices) return m_ConnectedDevices.ToArray(); }
         }
 
 
@@ -226,7 +228,7 @@ namespace Headphone.Domain.SocketAnswerTool
         /// </summary>
         private ushort[] NativeDeviceIds
         {
-            get => m_ConnectedDevices
+            get => ConnectedDevices
                 .Where(x => ushort.TryParse(x.device_id, out var _))
                 .Select(x => ushort.Parse(x.device_id))
                 .ToArray();
@@ -234,7 +236,7 @@ namespace Headphone.Domain.SocketAnswerTool
 
         /// <summary>
         /// Maps a requested device list onto the SDK's (ids, selected) pair. If the request covers
-        /// as many ids as are connected, it returns a one-element array holding 0 with selected =
+        /// every connected id, it returns a one-element array holding 0 with selected =
         /// true. More than 30 requested ids are never passed on. If over 30 are connected, it sends
         /// up to 29 ids that were not requested, with selected = false. For example, 40 connected
         /// and 35 requested give the 5 others as the exclusion list. Otherwise it sends every
@@ -245,9 +247,8 @@ namespace Headphone.Domain.SocketAnswerTool
             int nativeCount = NativeDeviceIds.Length;
             int customCount = userSelectedDevices.Length;
 
-            // The comparison uses counts only, so a request with the same number of ids but
-            // different members also takes this branch.
-            if (nativeCount == customCount)
+            // Only a request of exactly the connected ids goes to every headset.
+            if (nativeCount == customCount && NativeDeviceIds.All(userSelectedDevices.Contains))
             {
                 return new(new ushort[1], true);
             }
@@ -334,12 +335,15 @@ namespace Headphone.Domain.SocketAnswerTool
                     mcu_version = _mcuv,
                 };
 
-                // Contains uses Device equality. A new instance with the same id is therefore only
-                // skipped if Device defines value equality. Disconnect events are also added, not
-                // removed.
-                if (!m_ConnectedDevices.Contains(device))
+                // A headset is kept once, by its id: a connect replaces its record and a
+                // disconnect removes it.
+                lock (m_ConnectedDevices)
                 {
-                    m_ConnectedDevices.Add(device);
+                    m_ConnectedDevices.RemoveAll(x => x.device_id == device.device_id);
+                    if (bconnect)
+                    {
+                        m_ConnectedDevices.Add(device);
+                    }
                 }
 
 
@@ -596,10 +600,18 @@ namespace Headphone.Domain.SocketAnswerTool
             m_DefaultHeadphoneAudioPlayer = new DefaultHeadphoneAudioPlayer(hostDeviceId, hostDeviceDelay);
 
             // The player is created before AI requests are stopped and opened after that. If Open
-            // throws, the field stays set and the next call is refused.
+            // throws, the field is cleared so that the next call can try again.
             CheckAIRequestDevicesAndStop();
 
-            m_DefaultHeadphoneAudioPlayer.Open();
+            try
+            {
+                m_DefaultHeadphoneAudioPlayer.Open();
+            }
+            catch
+            {
+                m_DefaultHeadphoneAudioPlayer = null;
+                throw;
+            }
 
             return Task.FromResult(true);
         }
@@ -647,7 +659,7 @@ namespace Headphone.Domain.SocketAnswerTool
 
             // Each press is tagged with the question id and type current at the time of the press,
             // so a press after a round ends keeps the last round's values.
-            r_KeyEventList.Add(new KeyEventInfo() { DeviceId = ushDeviceId, Key = (int)enKeyValue, TriggerTime = DateTime.Now, QId = m_CurrentQId, Type = m_CurrentType });
+            lock (r_KeyEventList) r_KeyEventList.Add(new KeyEventInfo() { DeviceId = ushDeviceId, Key = (int)enKeyValue, TriggerTime = DateTime.Now, QId = m_CurrentQId, Type = m_CurrentType });
         }
 
 
@@ -656,8 +668,8 @@ namespace Headphone.Domain.SocketAnswerTool
 
         public Task<IEnumerable<KeyEventInfo>> GetKeyEventInfoByQId(ushort qid)
         {
-            // The filter is deferred and reads the live list when enumerated.
-            return Task.FromResult(r_KeyEventList.Where(x => x.QId == qid));
+            // A copy is returned, so presses that arrive while the caller reads it do not disturb it.
+            lock (r_KeyEventList) return Task.FromResult<IEnumerable<KeyEventInfo>>(r_KeyEventList.Where(x => x.QId == qid).ToArray());
         }
 
         #endregion
@@ -695,7 +707,8 @@ namespace Headphone.Domain.SocketAnswerTool
 
             CheckAIRequestDevicesAndStop();
 
-            return SocketAnswerTool.StartChoice(lsDeviceId, selected, ushQueNo);
+            m_ChoiceOpened = SocketAnswerTool.StartChoice(lsDeviceId, selected, ushQueNo);
+            return m_ChoiceOpened;
         }
 
 
@@ -761,7 +774,8 @@ namespace Headphone.Domain.SocketAnswerTool
 
             CheckAIRequestDevicesAndStop();
 
-            return SocketAnswerTool.StartTrueOrFalse(lsDeviceId, selected, ushQueNo);
+            m_TrueOrFalseOpened = SocketAnswerTool.StartTrueOrFalse(lsDeviceId, selected, ushQueNo);
+            return m_TrueOrFalseOpened;
         }
 
 
@@ -917,15 +931,15 @@ namespace Headphone.Domain.SocketAnswerTool
                 throw new Exception("SDK 为正在录制状态，禁止重复调用此方法");
             }
 
+            // ushort.Parse throws on any id that is not a number from 0 to 65535, before any state
+            // has changed.
+            var lsDeviceId = devices.Select(ushort.Parse).ToArray();
             m_RecordingLock = true;
             m_CurrentBusinessId = businessId;
             // Question numbers cycle through 1..65534 and then 0, because the modulo is by 65535,
             // not 65536.
             m_QueNo++;
             m_QueNo = (ushort)(m_QueNo % UInt16.MaxValue);
-            // ushort.Parse throws on any id that is not a number from 0 to 65535, before any state
-            // other than the lock, business id and question number has changed.
-            var lsDeviceId = devices.Select(ushort.Parse).ToArray();
             var (deviceIds, selected) = GetEffectiveDevices(lsDeviceId);
             // Pending AI requests are stopped before recording starts, so the SDK is not running
             // both at once.

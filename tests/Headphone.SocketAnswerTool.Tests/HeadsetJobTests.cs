@@ -24,6 +24,13 @@ public class HeadsetJobTests(HeadphoneFixture fixture)
         Assert.NotNull(raised);
         Assert.Equal(("101", "192.168.1.5", "无线1.0", "主控2.0"), (raised.device_id, raised.ip_address, raised.wifi_version, raised.mcu_version));
         Assert.Contains(raised, fixture.Service.ConnectedDevices);
+
+        // A disconnect takes the headset out, a reconnect puts it back once.
+        var gbk = System.Text.Encoding.GetEncoding("GBK");
+        Assert.Equal(0, StandIn.StandInConnect(0xC0A80105, 101, false, gbk.GetBytes("无线1.0\0"), gbk.GetBytes("主控2.0\0")));
+        Assert.DoesNotContain(fixture.Service.ConnectedDevices, d => d.device_id == "101");
+        StandIn.Connect(101);
+        Assert.Single(fixture.Service.ConnectedDevices, d => d.device_id == "101");
     }
 
     [Fact]
@@ -118,6 +125,12 @@ public class HeadsetJobTests(HeadphoneFixture fixture)
         Assert.Equal(((ushort)131, (int)EnumKeyValue.B, "多选题"), (choice.DeviceId, choice.Key, choice.Type));
         var trueOrFalse = Assert.Single(await service.GetKeyEventInfoByQId(503));
         Assert.Equal(((ushort)132, (int)EnumKeyValue.True, "判断题"), (trueOrFalse.DeviceId, trueOrFalse.Key, trueOrFalse.Type));
+
+        // A press while the caller reads the results does not disturb the reading.
+        using var presses = (await service.GetKeyEventInfoByQId(501)).GetEnumerator();
+        Assert.True(presses.MoveNext());
+        StandIn.StandInKey(131, EnumKeyValue.C, 1, 1);
+        Assert.False(presses.MoveNext());
     }
 
     [Fact]
@@ -199,6 +212,8 @@ public class HeadsetJobTests(HeadphoneFixture fixture)
 
         Assert.Equal("StartChoice(ids=[0], selected=1, queNo=507)", StartChoiceLine(Connected()));
         Assert.Equal("StartChoice(ids=[171], selected=1, queNo=507)", StartChoiceLine([171]));
+        // As many ids as are connected, but not the same ones: not every headset.
+        Assert.DoesNotContain("ids=[0]", StartChoiceLine([.. Connected()[1..], 9999]));
 
         var many = Enumerable.Range(1000, 40).Select(i => (ushort)i).ToArray();
         StandIn.Connect(many);

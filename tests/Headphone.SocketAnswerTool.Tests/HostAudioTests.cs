@@ -42,6 +42,19 @@ public class HostAudioTests(HeadphoneFixture fixture)
     }
 
     [Fact]
+    public void PlayerStreamsAgainWhenOpenedAfterClose()
+    {
+        var player = new DefaultHeadphoneAudioPlayer(0);
+        for (var round = 0; round < 2; round++)
+        {
+            var mark = fixture.Log.Count;
+            player.Open();
+            HeadphoneFixture.Until(() => fixture.LogSince(mark).Contains("SendPcmData(bytes=1600)"));
+            player.Close();
+        }
+    }
+
+    [Fact]
     public void AudioFileBecomes16kMonoPcmThatSavesAndCuts()
     {
         var uri = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.wav");
