@@ -89,26 +89,30 @@ public static class SocketAnswerTool
     public static void Create()
     {
         // Packed big-endian IPv4 value, the same form that GetHostIpv4Addresses produces. The
-        // environment variable HEADPHONE_HOST_IP (dotted) overrides the fixed address.
+        // environment variable HEADPHONE_HOST_IP (dotted) overrides the fixed address; unset, the
+        // fixed address is taken only where it is this machine's, else its first IPv4 address.
         var hostIp = Environment.GetEnvironmentVariable("HEADPHONE_HOST_IP");
-        uint nHostIP = string.IsNullOrEmpty(hostIp) ? 3232295434 : ParseIpUnsignedShort(hostIp);
+        var hostIps = GetHostIpv4Addresses();
+        uint nHostIP = !string.IsNullOrEmpty(hostIp) ? ParseIpUnsignedShort(hostIp)
+            : hostIps.Length == 0 || hostIps.Contains(3232295434u) ? 3232295434 : hostIps[0];
         ushort tUDPPort = 4567;
         ushort tBroadcastPort = 10000;
         NativeMethods.CreateAnswerToolObj();
         NativeMethods.HaveUsbHost();
         NativeMethods.SetHostType(true);
         RegisterNativeEvents();
-        // Any non-zero return is a failure and throws; the object created above is not destroyed
-        // on that path.
+        // Any non-zero return is a failure and throws, after the object created above is destroyed.
         int nReturn = NativeMethods.StartSession();
         if (nReturn != 0)
         {
+            NativeMethods.DestroyAnswerToolObj();
             throw new Exception($"Failed to start session. Error code: {nReturn}");
         }
         // Takes the host IP, the UDP port and the broadcast port in that order.
         nReturn = NativeMethods.InitSocket(nHostIP, tUDPPort, tBroadcastPort);
         if (nReturn != 0)
         {
+            Destroy();
             throw new Exception($"Failed to initialize socket. Error code: {nReturn}");
         }
         // 设置结束音频延迟循环

@@ -1,3 +1,4 @@
+using System.Net.NetworkInformation;
 using Xunit;
 
 namespace Headphone.SocketAnswerTool.Tests;
@@ -20,5 +21,28 @@ public class ServiceLifecycleTests(HeadphoneFixture fixture)
 
         fixture.StartService();
         Assert.Equal(0, StandIn.StandInLowBattery(1, 50));
+    }
+
+    [Fact]
+    public void UnsetHostAddressOpensTheSocketOnAnAddressOfThisMachine()
+    {
+        var ownAddresses = NetworkInterface.GetAllNetworkInterfaces()
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address.ToString());
+        var mark = fixture.Log.Count;
+        fixture.Service.Stop();
+        Environment.SetEnvironmentVariable("HEADPHONE_HOST_IP", null);
+        try
+        {
+            fixture.StartService();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HEADPHONE_HOST_IP", "127.0.0.1");
+        }
+
+        var host = fixture.LogSince(mark).Single(line => line.StartsWith("InitSocket(")).Split('=', ',')[1];
+        Assert.Contains(host, ownAddresses);
+        fixture.Service.Stop();
+        fixture.StartService();
     }
 }
