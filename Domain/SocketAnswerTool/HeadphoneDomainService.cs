@@ -6,9 +6,7 @@ using NAudio.CoreAudioApi;
 using Serilog;
 using System.Windows.Input;
 using Headphone.Domain.SocketAnswerTool.Abstract;
-using NAudio.CoreAudioApi;
 using System.Buffers;
-using static Headphone.Domain.SocketAnswerTool.HeadphoneDomainService;
 
 namespace Headphone.Domain.SocketAnswerTool
 {
