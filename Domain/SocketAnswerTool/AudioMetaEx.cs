@@ -27,9 +27,9 @@ namespace Headphone.Domain.SocketAnswerTool
             // 32 bytes per millisecond at 16 kHz 16-bit mono, so the times are in milliseconds:
             // Cut(100, 250) copies bytes 3200 to 8000, 4800 bytes. Equal times give an empty
             // array.
-            int BytesPerSecond = 32;
-            int startIndex = timeStart * BytesPerSecond;
-            int length = timeEnd * BytesPerSecond - startIndex;
+            int BytesPerMillisecond = 32;
+            int startIndex = timeStart * BytesPerMillisecond;
+            int length = timeEnd * BytesPerMillisecond - startIndex;
 
             byte[] cutData = new byte[length];
             // The end time is not checked against the data length; a range past the end makes
@@ -86,10 +86,10 @@ namespace Headphone.Domain.SocketAnswerTool
                     while (dataRemain > 0)
                     {
                         int take = Math.Min(segment, dataRemain);
-                        int result2 = resampler.Read(pcmData, validLength, take);
-                        if (result2 == 0) break;
-                        validLength += result2;
-                        dataRemain -= result2;
+                        int read = resampler.Read(pcmData, validLength, take);
+                        if (read == 0) break;
+                        validLength += read;
+                        dataRemain -= read;
                     }
                     Array.Resize(ref pcmData, validLength);
                 }

@@ -18,7 +18,7 @@ namespace Headphone.Domain.SocketAnswerTool
         IMemoryCacheService r_MemoryCacheService;
         List<RecordingDataWrapper> m_CacheMemoList;
 
-        ConcurrentDictionary<string, ConcurrentQueue<byte[]>> r_DataQueueDirectory = new ConcurrentDictionary<string, ConcurrentQueue<byte[]>>();
+        ConcurrentDictionary<string, ConcurrentQueue<byte[]>> r_DataQueueDictionary = new ConcurrentDictionary<string, ConcurrentQueue<byte[]>>();
 
         public AudioRecorder(IMemoryCacheService memoryCacheService)
         {

@@ -262,8 +262,8 @@ namespace Headphone.Domain.SocketAnswerTool
             Log.Information("--------------------- r_CircularBuffer.Count -> {l}", r_CircularBuffer.Count);
 
             // Sends 50 ms chunks, 1600 bytes, only when a full chunk is buffered.
-            int bufferSizeBM = r_SendBufferMS * 32;
-            byte[] buffer = new byte[bufferSizeBM];
+            int bufferSize = r_SendBufferMS * 32;
+            byte[] buffer = new byte[bufferSize];
             while (!token.IsCancellationRequested)
             {
                 var ms = (DateTime.Now - m_WatchDT2).TotalMilliseconds;
@@ -272,7 +272,7 @@ namespace Headphone.Domain.SocketAnswerTool
                 {
                     Log.Information("ConsumePCMDataAsync -> while ->  {i}", ms);
                 }
-                if (r_CircularBuffer.Count >= bufferSizeBM)
+                if (r_CircularBuffer.Count >= bufferSize)
                 {
                     var length = r_CircularBuffer.Read(buffer, 0, buffer.Length);
                     Headphone.Infrastructure.SocketAnswerTool.SocketAnswerTool.SendPcmData(buffer, length);//发送音频数据

@@ -93,7 +93,7 @@ public static class SocketAnswerTool
         // fixed address is taken only where it is this machine's, else its first IPv4 address.
         var hostIp = Environment.GetEnvironmentVariable("HEADPHONE_HOST_IP");
         var hostIps = GetHostIpv4Addresses();
-        uint nHostIP = !string.IsNullOrEmpty(hostIp) ? ParseIpUnsignedShort(hostIp)
+        uint nHostIP = !string.IsNullOrEmpty(hostIp) ? ParseIpUnsignedInt(hostIp)
             : hostIps.Length == 0 || hostIps.Contains(3232295434u) ? 3232295434 : hostIps[0];
         ushort tUDPPort = 4567;
         ushort tBroadcastPort = 10000;
@@ -129,7 +129,7 @@ public static class SocketAnswerTool
         NativeMethods.DestroyAnswerToolObj();
     }
 
-    private static uint ParseIpUnsignedShort(string ip)
+    private static uint ParseIpUnsignedInt(string ip)
     {
         var parts = ip.Split('.');
         if (parts.Length != 4)
