@@ -96,8 +96,7 @@ namespace Headphone.Domain.SocketAnswerTool
             try
             {
                 var sourcePointerPtr = pAudioBuffer.ToPointer();
-                var destPointerPtr = DataObj;
-                fixed (byte* dest = destPointerPtr)
+                fixed (byte* dest = DataObj)
                 {
                     System.Buffer.MemoryCopy(sourcePointerPtr, dest, DataObj.Length, nLen);
                 }

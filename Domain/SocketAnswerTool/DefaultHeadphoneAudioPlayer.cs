@@ -41,7 +41,6 @@ namespace Headphone.Domain.SocketAnswerTool
 
         bool m_Playing;
         readonly MMDeviceEnumerator r_DeviceEnumerator;
-        DateTime m_WatchDT = DateTime.Now;
         readonly int r_SendBufferMS = 50;
         private static readonly ArrayPool<byte> s_BufferPool = ArrayPool<byte>.Shared;
         static object r_CircularBufferRWLock = new object();
@@ -246,9 +245,6 @@ namespace Headphone.Domain.SocketAnswerTool
                 }
             }
             r_CircularBuffer.Write(rawCaptureData, 0, length);
-
-            var m_FlushLen = (DateTime.Now - m_WatchDT).TotalMilliseconds;
-            m_WatchDT = DateTime.Now;
         }
 
         /// <summary>

@@ -382,10 +382,10 @@ namespace Headphone.Domain.SocketAnswerTool
                     production_date = _date,
                     device_sn = _date + device_id,
                     connected = true,
-                    wifi_strength = (int)ushwiff,
-                    battery_level = (int)ushbattery,
-                    volume = (int)ushvolume,
-                    online_time = (int)ushonlinetime
+                    wifi_strength = ushwiff,
+                    battery_level = ushbattery,
+                    volume = ushvolume,
+                    online_time = ushonlinetime
                 };
 
 

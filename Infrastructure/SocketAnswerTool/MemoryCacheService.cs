@@ -54,8 +54,7 @@ public class MemoryCacheService : IMemoryCacheService
     public bool Exists(string key)
     {
         // A key stored with a null value still counts as existing.
-        var exists = _cache.TryGetValue(key, out _); // 键存在就返回true
-        return exists;
+        return _cache.TryGetValue(key, out _); // 键存在就返回true
     }
 
     public void ClearAll()

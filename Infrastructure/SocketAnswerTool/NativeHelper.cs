@@ -32,7 +32,6 @@ public static class NativeHelper
 
         // 获取 GBK 编码，并使用它解码字节数组
         Encoding gbkEncoding = Encoding.GetEncoding("GBK");
-        string result = gbkEncoding.GetString(buffer);
-        return result;
+        return gbkEncoding.GetString(buffer);
     }
 }

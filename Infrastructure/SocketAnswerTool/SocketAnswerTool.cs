@@ -148,7 +148,7 @@ public static class SocketAnswerTool
     {
         // The driver returns 0 for success; the info itself arrives later through
         // OnKeypadInfoEvent.
-        return NativeMethods.GetKeypadInfo(deviceId) == 0 ? true : false;
+        return NativeMethods.GetKeypadInfo(deviceId) == 0;
     }
 
     public static int SetKeypadVolume(uint ushDeviceId, int nValue)
@@ -165,7 +165,6 @@ public static class SocketAnswerTool
         try
         {
             // 关键：将变量声明为显式的 int/ushort 类型，再传参
-            int nLen = len;
             // A null array throws here before the null check below, and that exception is caught
             // and turned into false.
             ushort ushCount = (ushort)lsDeviceId.Length;
@@ -178,7 +177,7 @@ public static class SocketAnswerTool
 
             int result = NativeMethods.SendPcmDataToDevice(
                 pcmData,    // 第 1 个参数：PCM 数据
-                nLen,    // 第 2 个参数：数据长度
+                len,    // 第 2 个参数：数据长度
                 lsDeviceId, // 第 3 个参数：设备 ID 数组
                 ushCount,   // 第 4 个参数：设备数量
                 bSelectedDevice, // 第 5 个参数：选中状态
