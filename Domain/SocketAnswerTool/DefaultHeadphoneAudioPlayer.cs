@@ -97,7 +97,7 @@ namespace Headphone.Domain.SocketAnswerTool
                 r_WaveInEvent = new WaveInEvent
                 {
                     DeviceNumber = cableIndex,
-                    WaveFormat = new WaveFormat(16000, 16, 1)
+                    WaveFormat = r_TargetFormat
                 };
 
             }
